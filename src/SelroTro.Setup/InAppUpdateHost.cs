@@ -12,7 +12,7 @@ internal interface IInAppUpdateHost
     string CurrentOwnerSid { get; }
     string LocalAppDataPath { get; }
     string EngineVersion { get; }
-    void ValidatePrivateFiles(string requestPath, global::VisionBotStudio.Core.Updates.InAppUpdateRequest request, bool requireTicket);
+    void ValidatePrivateFiles(string requestPath, global::VisionBotStudio.Core.Updates.InAppUpdateRequest request, bool expectClosing);
     UpdateParentIdentity InspectParent(int processId);
     IReadOnlyList<UpdateParentIdentity> FindInstances(string executable);
     bool RequestClose(UpdateParentIdentity parent);

@@ -416,7 +416,7 @@ public partial class MainWindow : Window
             }
             try
             {
-                _updateLifecycle.ReopenAfterVerifiedUpdate(launchExecutable, startHidden: true);
+                _updateLifecycle.ReopenAfterVerifiedUpdate(launchExecutable, verified: true);
             }
             catch (Exception ex)
             {

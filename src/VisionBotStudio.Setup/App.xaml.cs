@@ -67,15 +67,15 @@ public partial class App : Application
             LocalizationService.Instance.SetLanguage(LanguageCatalog.Resolve(language, System.Globalization.CultureInfo.CurrentUICulture.Name));
             await using WindowsInAppUpdateTransport? pipe = await WindowsInAppUpdateTransport.ConnectAsync(request, CancellationToken.None);
             var host = new WindowsInAppUpdateHost(
-                (value, initialPercent) =>
+                (value, initialPercent) => Dispatcher.Invoke(() =>
                 {
                     replacement = new InAppUpdateProgressWindow(value, initialPercent);
                     replacement.Closed += (_, _) => { if (failedAfterClose) Shutdown(1); };
                     replacement.Report(latest);
                     replacement.Show();
-                },
-                value => { var translated = value with { Percent = CombinedPercent(value.Percent) }; latest = translated; replacement?.Report(latest); },
-                key => { failedAfterClose = true; replacement?.Fail(key); });
+                }),
+                value => Dispatcher.Invoke(() => { var translated = value with { Percent = CombinedPercent(value.Percent) }; latest = translated; replacement?.Report(latest); }),
+                key => Dispatcher.Invoke(() => { failedAfterClose = true; replacement?.Fail(key); }));
             bool ok = await new InAppUpdateCoordinator(host).RunAsync(requestPath, request, pipe);
             if (ok) { replacement?.Finish(); Shutdown(0); }
             else if (!failedAfterClose) Shutdown(1);

@@ -181,6 +181,7 @@ internal sealed class WindowsInAppUpdateHost : IInAppUpdateHost
                 UpdateParentIdentity parent;
                 try { parent = InspectParent(process.Id); }
                 catch (ArgumentException) { continue; }
+                catch (InvalidDataException) { continue; }
                 catch (InvalidOperationException) when (process.HasExited) { continue; }
                 if (global::VisionBotStudio.Core.Updates.InAppUpdateProtocol.SamePath(parent.ExecutablePath, executable))
                 {

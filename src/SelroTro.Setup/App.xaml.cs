@@ -62,7 +62,7 @@ public partial class App : Application
             InAppUpdateCoordinator.ValidateRequestFileLocation(requestPath, localAppData);
             WindowsInAppUpdateHost.EnsurePrivateFile(requestPath, System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value ?? throw new InvalidDataException());
             var request = InAppUpdateWire.ReadPrivateJson<InAppUpdateRequest>(requestPath, 8192);
-            InAppUpdateCoordinator.ValidateRequest(requestPath, request, Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), System.Security.Principal.WindowsIdentity.GetCurrent().User!.Value);
+            InAppUpdateCoordinator.ValidateRequest(requestPath, request, localAppData, System.Security.Principal.WindowsIdentity.GetCurrent().User!.Value);
             string language = await new LanguagePreferenceStore().LoadAsync(LanguagePreferenceStore.DefaultPath);
             LocalizationService.Instance.SetLanguage(LanguageCatalog.Resolve(language, System.Globalization.CultureInfo.CurrentUICulture.Name));
             await using WindowsInAppUpdateTransport? pipe = await WindowsInAppUpdateTransport.ConnectAsync(request, CancellationToken.None);

@@ -49,7 +49,7 @@ internal sealed class WindowsInAppUpdateHost : IInAppUpdateHost
         typeof(WindowsInAppUpdateHost).Assembly.GetName().Version?.ToString()
         ?? throw new InvalidDataException();
 
-    public void ValidatePrivateFiles(string requestPath, global::VisionBotStudio.Core.Updates.InAppUpdateRequest request, bool requireTicket)
+    public void ValidatePrivateFiles(string requestPath, global::VisionBotStudio.Core.Updates.InAppUpdateRequest request, bool expectClosing)
     {
         EnsurePrivateFile(requestPath, CurrentOwnerSid);
         EnsureNoLinks(request.InstallDirectory);
@@ -61,7 +61,7 @@ internal sealed class WindowsInAppUpdateHost : IInAppUpdateHost
         {
             throw new InvalidDataException();
         }
-        if (!requireTicket)
+        if (!expectClosing)
         {
             return;
         }
@@ -265,7 +265,7 @@ internal sealed class WindowsInAppUpdateHost : IInAppUpdateHost
 
     public void ReportProgress(InstallProgress progress) => _reportProgress(progress);
 
-    public void ReportFailure(string key) => _reportFailure(key);
+    public void ReportFailure(string localizationKey) => _reportFailure(localizationKey);
 
     public void Launch(string executable, string ticketPath)
     {

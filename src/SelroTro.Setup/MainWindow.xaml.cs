@@ -384,12 +384,12 @@ public partial class MainWindow : Window
         try
         {
             var progress = new Progress<InstallProgress>(ReportInstallProgress);
-            var installation = await EngineLauncher.InstallAsync(
+            var exitCode = await EngineLauncher.InstallAsync(
                 _installedPath, DesktopShortcut.IsChecked == true, StartMenuShortcut.IsChecked == true, progress, _updateLifecycle);
             _updateWasRunning = _updateLifecycle.ClosedForUpdate;
-            if (installation != 0)
+            if (exitCode != 0)
             {
-                throw new IOException(SetupText.Text("Setup.Error.InstallFailed", installation));
+                throw new IOException(SetupText.Text("Setup.Error.InstallFailed", exitCode));
             }
 
             var launchExecutable = Path.Combine(_installedPath, "SelroTro.exe");
@@ -444,10 +444,9 @@ public partial class MainWindow : Window
 
     private async Task SaveLanguageChoiceAsync()
     {
-        var code = _selectedLanguageCode;
         try
         {
-            await new LanguagePreferenceStore().SaveAsync(_languagePreferencePath, code);
+            await new LanguagePreferenceStore().SaveAsync(_languagePreferencePath, _selectedLanguageCode);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -572,7 +571,7 @@ public partial class MainWindow : Window
 
     private static string VersionText =>
         Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "";
-    internal System.Windows.FrameworkElement Surface => RootSurface;
+    internal FrameworkElement Surface => RootSurface;
 
     internal static string StripDirectionalBidiIsolates(string value) =>
         value.Replace("\u202A", "").Replace("\u202C", "").Trim();

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Media;
-using VisionBotStudio.Core.Localization;
 
 namespace VisionBotStudio.App.Branding;
 
